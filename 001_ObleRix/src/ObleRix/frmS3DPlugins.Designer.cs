@@ -67,7 +67,7 @@ namespace ObleRix
             this.chkSelect.TabIndex = 2;
             this.chkSelect.Text = "Checked plugins will be uninstalled from Rhinoceros";
             this.chkSelect.UseVisualStyleBackColor = true;
-            this.chkSelect.CheckedChanged += new System.EventHandler(this.chkSelect_CheckedChanged);
+            this.chkSelect.CheckStateChanged += new System.EventHandler(this.chkSelect_CheckedChanged);
             // 
             // frmS3DPlugins
             // 

@@ -36,11 +36,11 @@ namespace ObleRix
             {
                 chkSelect.CheckState = CheckState.Checked; 
             }
-            if(PluginToReset.Length == 0)
+            else if(PluginToReset.Length == 0)
             {
                 chkSelect.CheckState = CheckState.Unchecked;
             }
-            if(PluginToReset.Length < listView1.Items.Count)
+            else if(PluginToReset.Length < listView1.Items.Count)
             {
                 chkSelect.CheckState = CheckState.Indeterminate; 
             }
@@ -74,14 +74,25 @@ namespace ObleRix
 
         private void listView1_ItemChecked(object sender, ItemCheckedEventArgs e)
         {
+            if (!isBusy)
+            {
+                this.isBusy = true;
+                SetCheckBox();
+                this.isBusy = false;
+            }
         }
 
         /// <summary>
-        /// Copies the box state to every item. CheckBox.Checked is also true for Indeterminate, so
-        /// that state checks them all.
+        /// Copies the box state to every item when the user sets the box, from the mixed state too
+        /// (it is wired to CheckStateChanged). A state that SetCheckBox sets while isBusy leaves
+        /// the items alone.
         /// </summary>
         private void chkSelect_CheckedChanged(object sender, EventArgs e)
         {
+            if (isBusy)
+            {
+                return;
+            }
             this.isBusy = true;
             try
             {

@@ -89,6 +89,44 @@ namespace ObleRix.Tests
             }
         }
 
+        [Fact]
+        public void TopBoxFollowsTheTickedRowsAndSetsThemAll()
+        {
+            var plugins = new[] { "S3D_A", "S3D_B", "S3D_C" }
+                .Select(name => new RhinoPluginInfo(Guid.NewGuid(), RegistryHive.LocalMachine) { Name = name })
+                .ToArray();
+            using (var form = new frmS3DPlugins(plugins))
+            {
+                form.Show();
+                var rows = ((ListView)form.Controls.Find("listView1", true)[0]).Items;
+                var box = (CheckBox)form.Controls.Find("chkSelect", true)[0];
+                string Ticked() => string.Join(",", form.PluginToReset.Select(p => p.Name));
+
+                rows[0].Checked = false;
+                Assert.Equal(CheckState.Indeterminate, box.CheckState);
+                Assert.Equal("S3D_B,S3D_C", Ticked());
+
+                rows[1].Checked = false;
+                rows[2].Checked = false;
+                Assert.Equal(CheckState.Unchecked, box.CheckState);
+
+                rows[1].Checked = true;
+                Assert.Equal(CheckState.Indeterminate, box.CheckState);
+                Assert.Equal("S3D_B", Ticked());
+
+                box.CheckState = CheckState.Checked;
+                Assert.Equal("S3D_A,S3D_B,S3D_C", Ticked());
+
+                box.CheckState = CheckState.Unchecked;
+                Assert.Equal("", Ticked());
+                foreach (ListViewItem row in rows)
+                {
+                    row.Checked = true;
+                }
+                Assert.Equal(CheckState.Checked, box.CheckState);
+            }
+        }
+
         [Theory]
         [InlineData("NORVIREN.NET srl", "Tools", null, true)]
         [InlineData("Someone", "s3d_Tools", null, true)]
