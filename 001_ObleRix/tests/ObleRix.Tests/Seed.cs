@@ -95,8 +95,15 @@ namespace Norviren.net.Tests
         {
             var exe = Path.Combine(Root, "Rhino");
             File.Copy("/bin/sleep", exe);
-            Process.Start("chmod", $"+x \"{exe}\"").WaitForExit();
             return Process.Start(exe, "60");
+        }
+
+        /// <summary>Writes an executable shell script.</summary>
+        public static void Script(string path, string body)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, "#!/bin/sh\n" + body + "\n");
+            Process.Start("chmod", $"+x \"{path}\"").WaitForExit();
         }
     }
 

@@ -181,6 +181,9 @@ namespace Norviren.net.Win.Installer
 		private void btnClose_Click(object sender, EventArgs e)
 		{
 			this.progressBar1.Visible = false;
+			// Under Mono a tick's DoEvents can swallow the quit message that closing posts, and the
+			// process would outlive its window.
+			timer1.Stop();
 			Close();
 		}
 
