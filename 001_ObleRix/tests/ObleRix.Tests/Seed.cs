@@ -109,7 +109,8 @@ namespace Norviren.net.Tests
 
     /// <summary>
     /// Answers the windows that a job opens: while the job runs, each dialog or message box that
-    /// opens on this thread is handed to the answer, and each message box's text is recorded.
+    /// opens on this thread is handed to the answer, and each message box's text (Mono's
+    /// msgbox_text) is recorded.
     /// </summary>
     class Dialogs : IDisposable
     {

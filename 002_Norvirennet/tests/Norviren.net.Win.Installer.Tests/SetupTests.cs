@@ -80,6 +80,7 @@ namespace Norviren.net.Win.Installer.Tests
                 "RhinoInstall 7: /silent /admin Norviren.net/Installer/S3D_Installer.rhi",
                 "RhinoInstall 8: /silent /admin Norviren.net/Installer/S3D_Installer.rhi",
             }, output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries).OrderBy(line => line));
+            Assert.True(File.Exists("Norviren.net/Installer/Norviren.net.Installer.msi"));
             Assert.True(File.Exists("Norviren.net/Installer/S3D_Installer.rhi"));
             Assert.False(Seed.HasKey(Registry.LocalMachine, $@"Software\McNeel\Rhinoceros\7.0\Plug-Ins\{Ours:B}"));
             Assert.False(Directory.Exists(ours));
