@@ -57,11 +57,18 @@ namespace ObleRix
                                 }
                             }
                             // Clears load settings for every plug-in of the version, even when
-                            // nothing was checked. If it throws, the outer catch shows only that
-                            // message, and the collected errors are not shown.
-                            RhinoPathHelper.CleanLocked((int)cmbVersions.SelectedItem);
-                            MessageBox.Show("Cleaning action complete."); 
+                            // nothing was checked. Its failure is shown with the collected errors.
+                            try
+                            {
+                                RhinoPathHelper.CleanLocked((int)cmbVersions.SelectedItem);
+                                MessageBox.Show("Cleaning action complete.");
+                            }
+                            catch (Exception ex)
+                            {
+                                sb.AppendLine(ex.Message);
+                            }
                         }
+                        form.Dispose();
                         if (sb.Length > 0)
                         {
                             MessageBox.Show(sb.ToString());

@@ -90,6 +90,18 @@ namespace ObleRix.Tests
         }
 
         [Fact]
+        public void CleanTakesThePluginFolderUnderPlugInsWhenItsNameAlsoStandsAbove()
+        {
+            // The scratch folder, norviren-tests-..., holds the plug-in's name above Plug-ins.
+            var folder = Seed.PlugIn(Registry.LocalMachine, 7, Alpha, "norviren", "Norviren.net");
+
+            RhinoPathHelper.CleanPlugin(RhinoPathHelper.GetInstalledPlugins(7).Single());
+
+            Assert.False(Directory.Exists(folder));
+            Assert.True(Directory.Exists(Seed.Root));
+        }
+
+        [Fact]
         public void TopBoxFollowsTheTickedRowsAndSetsThemAll()
         {
             var plugins = new[] { "S3D_A", "S3D_B", "S3D_C" }

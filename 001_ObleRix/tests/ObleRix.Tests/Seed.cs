@@ -75,7 +75,7 @@ namespace Norviren.net.Tests
                     plugIn.SetValue("FileName", Win(rhp));
                 }
             }
-            using (var key = hive.CreateSubKey($@"Software\McNeel\Rhinoceros\{version}.0\Global Options\Plug-ins\{id:B}"))
+            using (var key = hive.CreateSubKey($@"Software\McNeel\Rhinoceros\{version}.0\Global Options\Plug-ins\{id}"))
             {
                 key.SetValue("LoadProtection", "2");
             }

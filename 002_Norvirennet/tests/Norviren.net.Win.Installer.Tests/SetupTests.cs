@@ -67,6 +67,12 @@ namespace Norviren.net.Win.Installer.Tests
             {
                 Console.SetOut(console);
             }
+            // The installer is started, not waited for.
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (Calls().Length < 4 && DateTime.Now < deadline)
+            {
+                System.Threading.Thread.Sleep(50);
+            }
 
             Assert.Equal(new[]
             {
@@ -87,7 +93,7 @@ namespace Norviren.net.Win.Installer.Tests
             Assert.False(Directory.Exists(twin));
             Assert.True(Seed.HasKey(Registry.LocalMachine, $@"Software\McNeel\Rhinoceros\8.0\Plug-Ins\{Theirs:B}"));
             Assert.True(Directory.Exists(theirs));
-            Assert.False(Seed.HasKey(Registry.LocalMachine, $@"Software\McNeel\Rhinoceros\8.0\Global Options\Plug-ins\{Theirs:B}"));
+            Assert.False(Seed.HasKey(Registry.LocalMachine, $@"Software\McNeel\Rhinoceros\8.0\Global Options\Plug-ins\{Theirs}"));
             Assert.False(Seed.HasKey(Registry.CurrentUser, Features));
         }
 
@@ -127,18 +133,18 @@ namespace Norviren.net.Win.Installer.Tests
         }
 
         [Fact]
-        public void InstalledPluginsAreThisVendorsFromBothHivesAndABadKeyDropsItsHive()
+        public void InstalledPluginsAreThisVendorsFromBothHivesWithTheirLoadSettingsAndABadKeyIsSkipped()
         {
             Seed.PlugIn(Registry.LocalMachine, 7, Ours, "S3D_Tools", "Norviren.net");
             Seed.PlugIn(Registry.LocalMachine, 7, Theirs, "Other", "Someone Else");
             Seed.PlugIn(Registry.CurrentUser, 7, Mine, "RD_Render", "Someone");
 
             var found = RhinoPathHelper.GetInstalledPlugins(7);
-            Assert.Equal(new[] { $"{Ours} LocalMachine False", $"{Mine} CurrentUser True" },
-                found.Select(p => $"{p.PlugInId} {p.Hive} {p.JusMe}"));
+            Assert.Equal(new[] { $"{Ours} LocalMachine False True", $"{Mine} CurrentUser True True" },
+                found.Select(p => $"{p.PlugInId} {p.Hive} {p.JusMe} {p.IsDisabled}"));
 
             Registry.LocalMachine.CreateSubKey(@"Software\McNeel\Rhinoceros\7.0\Plug-Ins\not-a-guid").Close();
-            Assert.Equal(new[] { Mine }, RhinoPathHelper.GetInstalledPlugins(7).Select(p => p.PlugInId));
+            Assert.Equal(new[] { Ours, Mine }, RhinoPathHelper.GetInstalledPlugins(7).Select(p => p.PlugInId));
         }
 
         [Fact]
@@ -147,6 +153,14 @@ namespace Norviren.net.Win.Installer.Tests
             var folder = Seed.PlugIn(Registry.CurrentUser, 7, Mine, "S3D_Tools", "Norviren.net", "S3D_Tools {2}");
             var twin = Directory.CreateDirectory(Path.Combine(Seed.Root, "Plug-ins", "S3D_Tools (2)")).FullName;
             Seed.PlugIn(Registry.LocalMachine, 7, Ours, "S3D_Gone", "Norviren.net");
+            // A plug-in file outside any Plug-ins folder goes with its key.
+            var loose = Path.Combine(Seed.Root, "S3D_Loose.rhp");
+            File.WriteAllText(loose, "");
+            using (var key = Registry.LocalMachine.CreateSubKey($@"Software\McNeel\Rhinoceros\7.0\Plug-Ins\{Theirs}"))
+            {
+                key.SetValue("Name", "S3D_Loose");
+                key.SetValue("FileName", Seed.Win(loose));
+            }
             var plugins = RhinoPathHelper.GetInstalledPlugins(7);
             Directory.Delete(Path.Combine(Seed.Root, "Plug-ins", "S3D_Gone"), true);
 
@@ -159,6 +173,8 @@ namespace Norviren.net.Win.Installer.Tests
             Assert.False(Directory.Exists(twin));
             Assert.False(Seed.HasKey(Registry.CurrentUser, $@"Software\McNeel\Rhinoceros\7.0\Plug-Ins\{Mine:B}"));
             Assert.False(Seed.HasKey(Registry.LocalMachine, $@"Software\McNeel\Rhinoceros\7.0\Plug-Ins\{Ours:B}"));
+            Assert.False(File.Exists(loose));
+            Assert.False(Seed.HasKey(Registry.LocalMachine, $@"Software\McNeel\Rhinoceros\7.0\Plug-Ins\{Theirs}"));
         }
     }
 }

@@ -103,15 +103,16 @@ namespace Norviren.net.Installer.Helpers
 		}
 
 		/// <summary>
-		/// Copies the per-plug-in values under "Global Options\Plug-Ins\{id}" into PluginOptions; a
+		/// Copies the per-plug-in values under the version's "Global Options\Plug-Ins\{id}" into
+		/// PluginOptions; a
 		/// duplicate value name would make Add throw.
 		/// </summary>
 		private static void SetPluginOptions(RegistryKey key, RhinoPluginInfo plugin, int rhinoVersion)
 		{
-			var plugInOptionsKey = key.OpenSubKey($"{rhinoVersion}\\Global Options\\Plug-Ins");
+			using (var plugInOptionsKey = key.OpenSubKey($"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-Ins"))
 			if (plugInOptionsKey != null)
 			{
-				RegistryKey guidKey = plugInOptionsKey.OpenSubKey(plugin.PlugInId.ToString());
+				using (RegistryKey guidKey = plugInOptionsKey.OpenSubKey(plugin.PlugInId.ToString()))
 				if (guidKey != null)
 				{
 					foreach (var item in guidKey.GetValueNames())
@@ -123,8 +124,8 @@ namespace Norviren.net.Installer.Helpers
 		}
 
 		/// <summary>
-		/// Reads every subkey under the version's Plug-Ins key as a plug-in entry; any failure,
-		/// including a subkey name that is not a Guid, returns an empty array for the whole hive.
+		/// Reads every subkey under the version's Plug-Ins key whose name is a Guid as a plug-in
+		/// entry; any other failure returns an empty array for the whole hive.
 		/// </summary>
 		private static RhinoPluginInfo[] GetInstalledPluginsByKey(RegistryKey key, bool IsJusMe, int rhinoVersion, bool IncludeMcNeel = false, string pName = null)
 		{
@@ -132,12 +133,13 @@ namespace Norviren.net.Installer.Helpers
 			{
 				List<RhinoPluginInfo> plugins = new List<RhinoPluginInfo>();
 				string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Plug-Ins";
-				RegistryKey pluginsKey = key.OpenSubKey(Value);
-				
+				using (RegistryKey pluginsKey = key.OpenSubKey(Value))
 				if (pluginsKey != null)
 				{
 					foreach (string subKeyName in pluginsKey.GetSubKeyNames())
 					{
+						if (!Guid.TryParse(subKeyName, out Guid plugInId))
+							continue;
 
 						using (RegistryKey childKey = pluginsKey.OpenSubKey(subKeyName))
 						{
@@ -153,7 +155,7 @@ namespace Norviren.net.Installer.Helpers
                             {
 								hive = RegistryHive.CurrentUser;
                             }
-							RhinoPluginInfo rhinoPlugin = new RhinoPluginInfo(new Guid(subKeyName), hive)
+							RhinoPluginInfo rhinoPlugin = new RhinoPluginInfo(plugInId, hive)
 							{
 								Organization = org,
 								RegPath=childKey.ToString(),
@@ -188,11 +190,11 @@ namespace Norviren.net.Installer.Helpers
                             {
 								string filename = rhinoPlugin.PlugIn["FileName"];
 
-								if (filename.Contains("Plug-ins"))
+								if (filename.Contains("Plug-ins") && !string.IsNullOrEmpty(rhinoPlugin.Name))
                                 {
-									// IndexOf with a null Name throws, which drops the whole
-									// hive's results through the outer catch.
-									int pIdx = filename.IndexOf(rhinoPlugin.Name);
+									// The Name is looked for after "Plug-ins", so a folder above it
+									// that holds the same name is not taken for the plug-in's.
+									int pIdx = filename.IndexOf(rhinoPlugin.Name, filename.IndexOf("Plug-ins") + "Plug-ins".Length);
 									if (pIdx != -1)
                                     {
 										int aIdx = filename.IndexOf(@"\", pIdx);
@@ -282,7 +284,7 @@ namespace Norviren.net.Installer.Helpers
 		/// </summary>
 		private static string SearchSpecificRegKey(string keyName)
 		{
-			var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(keyName);
+			using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(keyName))
 			if (key != null)
 			{
 				string value = key.GetValue("InstallPath") as string;
@@ -317,7 +319,7 @@ namespace Norviren.net.Installer.Helpers
 				{
 					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
 					//Get Key path to All Users
-					var pluginsKey = key.OpenSubKey(Value);
+					using (var pluginsKey = key.OpenSubKey(Value))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
@@ -330,7 +332,7 @@ namespace Norviren.net.Installer.Helpers
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
 				{
 					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					var pluginsKey = key.OpenSubKey(Value);
+					using (var pluginsKey = key.OpenSubKey(Value))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
@@ -343,7 +345,7 @@ namespace Norviren.net.Installer.Helpers
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
 				{
 					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					var pluginsKey = key.OpenSubKey(Value);
+					using (var pluginsKey = key.OpenSubKey(Value))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
@@ -432,7 +434,8 @@ namespace Norviren.net.Installer.Helpers
 						// Rebuilds the path up to and including the "Plug-Ins" segment, then adds
 						// the next segment, so the whole plug-in folder directly under Plug-Ins is
 						// removed. Example: "C:\X\Plug-ins\{id}\a.rhp" deletes
-						// "C:\X\Plug-ins\{id}".
+						// "C:\X\Plug-ins\{id}". With no segment after Plug-Ins there is no such
+						// folder, and the clean-up ends here.
 						string[] parts = plugin.FolderPath.Split('\\');
 						int i = 0;
 						foreach (string part in parts)
@@ -448,6 +451,8 @@ namespace Norviren.net.Installer.Helpers
 							if (part.Equals("Plug-Ins", StringComparison.OrdinalIgnoreCase))
 								break;
 						}
+						if (i >= parts.Length)
+							return;
 						p = Path.Combine(p, parts[i]);
 						Directory.Delete(p, true);
 

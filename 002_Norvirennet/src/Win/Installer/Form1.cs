@@ -77,6 +77,7 @@ namespace Norviren.net.Win.Installer
 				proc.ErrorDataReceived += new DataReceivedEventHandler(Process_ErrorDataReceived);
 				proc.Start();
 				proc.WaitForExit();
+				proc.Dispose();
 
 
 				WriteMessage("removing previous Mitevik.net dlls...");
@@ -86,6 +87,7 @@ namespace Norviren.net.Win.Installer
 				proc2.ErrorDataReceived += new DataReceivedEventHandler(Process_ErrorDataReceived);
 				proc2.Start();
 				proc2.WaitForExit();
+				proc2.Dispose();
 				
 				WriteMessage("Unpacking Hasp libraries...");
 				
@@ -100,6 +102,11 @@ namespace Norviren.net.Win.Installer
 					
 					proc3.Start();
 					proc3.WaitForExit();
+					// A failed install stops the setup; 3010 is success with a restart needed.
+					int exitCode = proc3.ExitCode;
+					proc3.Dispose();
+					if (exitCode != 0 && exitCode != 3010)
+						throw new Exception($"Norviren.net.Installer.msi: msiexec exited with code {exitCode}");
 
 				
 				var versions = GetRhinoVersions();
@@ -205,7 +212,7 @@ namespace Norviren.net.Win.Installer
 				{					
 					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
 					//Get Key path to All Users
-					var pluginsKey = key.OpenSubKey(Value);
+					using (var pluginsKey = key.OpenSubKey(Value))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
@@ -218,7 +225,7 @@ namespace Norviren.net.Win.Installer
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
 				{					
 					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					var pluginsKey = key.OpenSubKey(Value);
+					using (var pluginsKey = key.OpenSubKey(Value))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
@@ -231,7 +238,7 @@ namespace Norviren.net.Win.Installer
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
 				{
 					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					var pluginsKey = key.OpenSubKey(Value);
+					using (var pluginsKey = key.OpenSubKey(Value))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
@@ -298,7 +305,7 @@ namespace Norviren.net.Win.Installer
 		
 		private static string SearchSpecificRegKey(string keyName)
 		{
-			var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(keyName);
+			using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).OpenSubKey(keyName))
 			if (key != null)
 			{
 				string value = key.GetValue("InstallPath") as string;

@@ -116,18 +116,17 @@ namespace Norviren.net.Installer.Helpers
         }
 
         /// <summary>
-        /// Copies the value names and values under &lt;version&gt;\Global
+        /// Copies the value names and values under the version's Global
         /// Options\Plug-Ins\&lt;plug-in id&gt; of the given key into PluginOptions. Non-string
         /// values are stored as null.
         /// </summary>
         static void SetPluginOptions(RegistryKey key, RhinoPluginInfo plugin, int rhinoVersion)
         {           
-            var pOptions = key.OpenSubKey(
-                $@"{rhinoVersion}\Global Options\Plug-Ins");
-
+            using (var pOptions = key.OpenSubKey(
+                $@"{RhinoRegistryRoot(rhinoVersion)}\Global Options\Plug-Ins"))
             if (pOptions != null)
             {
-                var po = pOptions.OpenSubKey(plugin.PlugInId.ToString());
+                using (var po = pOptions.OpenSubKey(plugin.PlugInId.ToString()))
                 if (po != null)
                 {
                     foreach (var pKey in po.GetValueNames())
@@ -139,9 +138,9 @@ namespace Norviren.net.Installer.Helpers
         }
 
         /// <summary>
-        /// Reads one hive's Plug-Ins key for the version. Each subkey name must parse as a GUID;
-        /// otherwise the wrapped rethrow fails the whole hive. Only vendor plug-ins are returned
-        /// unless IncludeMcNeel is set.
+        /// Reads one hive's Plug-Ins key for the version. Subkeys whose name is not a GUID are
+        /// skipped; any other failure is rethrown wrapped and fails the whole hive. Only vendor
+        /// plug-ins are returned unless IncludeMcNeel is set.
         /// </summary>
         static RhinoPluginInfo[] GetInstalledPluginsByKey(RegistryKey key, bool IsJusMe, int rhinoVersion, bool IncludeMcNeel = false)
         {
@@ -150,12 +149,16 @@ namespace Norviren.net.Installer.Helpers
                 List<RhinoPluginInfo> plugins = new List<RhinoPluginInfo>();
 
                 var path = RhinoRegistryRoot(rhinoVersion) + "\\Plug-Ins";
-                var regKey = key.OpenSubKey(path);
+                using (var regKey = key.OpenSubKey(path))
                 if (regKey != null)
                 {
                     var lst = regKey.GetSubKeyNames();
                     foreach (var s in lst)
                     {
+                        if (!Guid.TryParse(s, out Guid plugInId))
+                        {
+                            continue;
+                        }
                         using (var plugInKey = regKey.OpenSubKey(s))
                         {
                             string org = plugInKey.GetValue("Organization") as string;
@@ -172,7 +175,7 @@ namespace Norviren.net.Installer.Helpers
                             // starting with HKEY_LOCAL_MACHINE\ or HKEY_CURRENT_USER\. CleanPlugin
                             // strips that prefix again.
                             var pluginInfo =
-                                new RhinoPluginInfo(new Guid(s), hive)
+                                new RhinoPluginInfo(plugInId, hive)
                                 {
                                     Organization = org,
                                     RegPath = plugInKey.ToString(),
@@ -202,16 +205,18 @@ namespace Norviren.net.Installer.Helpers
                             // Narrows FolderPath to the plug-in's own folder. For example,
                             // C:\X\Plug-ins\Foo 1.2\bin\Foo.rhp with Name "Foo" is cut at the
                             // first backslash after "Foo", giving C:\X\Plug-ins\Foo 1.2. The
-                            // result is kept only if that directory exists. The "Plug-ins" test is
-                            // case-sensitive.
+                            // name is looked for after "Plug-ins", so a folder above it with the
+                            // same name is not taken. The result is kept only if that directory
+                            // exists. The "Plug-ins" test is case-sensitive, and a plug-in without a
+                            // name keeps its file path.
                             if (pluginInfo.PlugIn.ContainsKey("FileName"))
                             {
                                 if(!string.IsNullOrEmpty(pluginInfo.PlugIn["FileName"]))
                                 {
                                     var dllFile = pluginInfo.PlugIn["FileName"];
-                                    if (dllFile.Contains("Plug-ins"))
+                                    if (dllFile.Contains("Plug-ins") && !string.IsNullOrEmpty(pluginInfo.Name))
                                     {
-                                        var index = dllFile.IndexOf(pluginInfo.Name);
+                                        var index = dllFile.IndexOf(pluginInfo.Name, dllFile.IndexOf("Plug-ins") + "Plug-ins".Length);
                                         if(index != -1)
                                         {
                                             var indexB = dllFile.IndexOf("\\", index);
@@ -305,12 +310,11 @@ namespace Norviren.net.Installer.Helpers
         /// </summary>
         static string SearchSpecificRegKey(string keyName)
         {
-            var RegKey =
+            using (var RegKey =
                  RegistryKey.OpenBaseKey(
                          RegistryHive.LocalMachine,
                          RegistryView.Registry64)
-                 .OpenSubKey(keyName);
-
+                 .OpenSubKey(keyName))
             if (RegKey != null)
             {
                 var value = RegKey.GetValue("InstallPath") as string;
@@ -354,7 +358,7 @@ namespace Norviren.net.Installer.Helpers
                            RegistryView.Registry64))
                 {
                     var root = RhinoRegistryRoot(rhinoVersion) + "\\Global Options\\Plug-ins";
-                    var regKey = RegKey.OpenSubKey(root);
+                    using (var regKey = RegKey.OpenSubKey(root))
                     if (regKey != null)
                     {
                         var list = regKey.GetSubKeyNames();
@@ -371,7 +375,7 @@ namespace Norviren.net.Installer.Helpers
                         RegistryView.Registry64))
                 {
                     var root = RhinoRegistryRoot(rhinoVersion) + "\\Global Options\\Plug-ins";
-                    var regKey = RegKey.OpenSubKey(root);
+                    using (var regKey = RegKey.OpenSubKey(root))
                     if (regKey != null)
                     {
                         var list = regKey.GetSubKeyNames();
@@ -388,7 +392,7 @@ namespace Norviren.net.Installer.Helpers
                            RegistryView.Registry32))
                 {
                     var root = RhinoRegistryRoot(rhinoVersion) + "\\Global Options\\Plug-ins";
-                    var regKey = RegKey.OpenSubKey(root);
+                    using (var regKey = RegKey.OpenSubKey(root))
                     if (regKey != null)
                     {
                         var list = regKey.GetSubKeyNames();
@@ -466,7 +470,8 @@ namespace Norviren.net.Installer.Helpers
 
                         // Walks FolderPath up to the first "Plug-Ins" segment (case-insensitive)
                         // and appends the next one, giving the folder directly under Plug-Ins. For
-                        // example, C:\X\Plug-ins\Foo 1.2\bin gives C:\X\Plug-ins\Foo 1.2.
+                        // example, C:\X\Plug-ins\Foo 1.2\bin gives C:\X\Plug-ins\Foo 1.2. With no
+                        // segment after Plug-Ins, fsDir stays FolderPath, deleted above.
                         var fsDir = string.Empty;
                         var folders = plugin.FolderPath.Split('\\');
                         int depth = 0;
@@ -485,7 +490,10 @@ namespace Norviren.net.Installer.Helpers
                                 break;
                             }
                         }
-                        fsDir = System.IO.Path.Combine(fsDir, folders[depth]);
+                        if (depth < folders.Length)
+                        {
+                            fsDir = System.IO.Path.Combine(fsDir, folders[depth]);
+                        }
 
                         DeleteFolder(fsDir);
 
