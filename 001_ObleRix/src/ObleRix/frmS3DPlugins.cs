@@ -48,19 +48,17 @@ namespace ObleRix
         public frmS3DPlugins(RhinoPluginInfo[] pluginInfos)
         {
             InitializeComponent();
-            // The names are the reverse of the captions: justMeGroup is captioned "All users" and
-            // holds machine-wide entries, while allUsersGroup holds the JusMe ones.
-            var justMeGroup = new ListViewGroup("All users");
-            var allUsersGroup = new ListViewGroup("Just Me");
-            listView1.Groups.Add(justMeGroup);
+            var allUsersGroup = new ListViewGroup("All users");
+            var justMeGroup = new ListViewGroup("Just Me");
             listView1.Groups.Add(allUsersGroup);
+            listView1.Groups.Add(justMeGroup);
             listView1.View = View.List; 
             foreach (var pInfo in pluginInfos)
             {
-                var group = justMeGroup; 
+                var group = allUsersGroup; 
                 if(pInfo.JusMe)
                 {
-                    group = allUsersGroup; 
+                    group = justMeGroup; 
                 }
 
                 var lItem = new S3dItem(pInfo, group);
