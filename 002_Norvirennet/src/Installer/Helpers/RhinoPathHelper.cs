@@ -37,8 +37,7 @@ namespace Norviren.net.Installer.Helpers
 
 		private static bool CheckRhinoProcess()
 		{
-			Process[] processes = Process.GetProcesses();
-			foreach (Process item in processes)
+			foreach (Process item in Process.GetProcesses())
 			{
 				// Substring match, case-sensitive, so any process whose name contains "Rhino" also
 				// blocks the install.
@@ -55,16 +54,14 @@ namespace Norviren.net.Installer.Helpers
 		{
 			// Example: version 7 looks up "Software\McNeel\Rhinoceros\7.0\Install" in the 64-bit
 			// HKLM view.
-			string keyName = string.Format("{0}\\Install", RhinoRegistryRoot(rhinoVersion));
-			return SearchSpecificRegKey(keyName: keyName);
+			return SearchSpecificRegKey(string.Format("{0}\\Install", RhinoRegistryRoot(rhinoVersion)));
 		}
 
 		public static string GetRhiExecPath()
 		{
-			string keyName = string.Format("{0}\\RhiExec", McNeelRegistryRoot);
-			return SearchSpecificRegKey(keyName: keyName);
+			return SearchSpecificRegKey(string.Format("{0}\\RhiExec", McNeelRegistryRoot));
 		}
-		public static string McNeelRegistryRoot => string.Format("Software\\McNeel");
+		public static string McNeelRegistryRoot => "Software\\McNeel";
 
 		public static string RhinoRegistryRoot(int rhinoVersion)
 		{
@@ -82,14 +79,12 @@ namespace Norviren.net.Installer.Helpers
 					// exception lands in the catch and yields an empty array.
 					foreach (var item in key.OpenSubKey(Value).GetSubKeyNames())
 					{
-						int version;
 						// Only numeric subkey names above 5 count, and only when the resolved
 						// executable exists on disk, so registry leftovers of uninstalled versions
 						// are skipped.
-						if (int.TryParse(item, NumberStyles.Any, new CultureInfo("en-US"), out version) && version>5)
+						if (int.TryParse(item, NumberStyles.Any, new CultureInfo("en-US"), out int version) && version>5)
 						{
-							string path = GetRhino6x64Path(version);
-							if(File.Exists(path))
+							if (File.Exists(GetRhino6x64Path(version)))
 								versions.Add(version);
 						}
 					}
@@ -224,9 +219,7 @@ namespace Norviren.net.Installer.Helpers
 
 							SetPluginOptions(key,rhinoPlugin, rhinoVersion);
 
-							// Non-short-circuit OR; both sides are plain bools, so the result
-							// matches ||.
-							if (rhinoPlugin.IsNorviren | IncludeMcNeel)
+							if (rhinoPlugin.IsNorviren || IncludeMcNeel)
 							{
 								plugins.Add(rhinoPlugin);
 							}
@@ -402,7 +395,7 @@ namespace Norviren.net.Installer.Helpers
 			catch { }
 		}
 		private static string NorvirenRegistryRootFeatures => $"{NorvirenRegistryRoot}\\InstalledFeatures";
-		private static string NorvirenRegistryRoot => string.Format("Software\\Norviren.net\\Installer");
+		private static string NorvirenRegistryRoot => "Software\\Norviren.net\\Installer";
 		
 	
 		public static void CleanPlugin(RhinoPluginInfo plugin)

@@ -264,11 +264,9 @@ namespace Norviren.net.Win.Installer
 					string Value = $"{McNeelRegistryRoot}\\Rhinoceros";
 					foreach (var item in key.OpenSubKey(Value).GetSubKeyNames())
 					{
-						int version;
-						if (int.TryParse(item, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out version) && version > 5)
+						if (int.TryParse(item, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out int version) && version > 5)
 						{
-							string path = GetRhino6x64Path(version);
-							if (File.Exists(path))
+							if (File.Exists(GetRhino6x64Path(version)))
 								versions.Add(version);
 						}
 					}
@@ -284,8 +282,7 @@ namespace Norviren.net.Win.Installer
 		private static string GetRhino6x64Path(int rhinoVersion)
 		{
 
-			string keyName = string.Format("{0}\\Install", RhinoRegistryRoot(rhinoVersion));
-			return SearchSpecificRegKey(keyName: keyName);
+			return SearchSpecificRegKey(string.Format("{0}\\Install", RhinoRegistryRoot(rhinoVersion)));
 		}
 
 		public static string RhinoRegistryRoot(int rhinoVersion)
@@ -296,10 +293,9 @@ namespace Norviren.net.Win.Installer
 		private static string GetRhiExecPath(int rhinoVersion)
 		{
 
-			string keyName = string.Format("{0}\\RhiExec", McNeelRegistryRoot);
-			return SearchSpecificRegKey(keyName: keyName);
+			return SearchSpecificRegKey(string.Format("{0}\\RhiExec", McNeelRegistryRoot));
 		}
-		public static string McNeelRegistryRoot => string.Format("Software\\McNeel");
+		public static string McNeelRegistryRoot => "Software\\McNeel";
 
 
 		
@@ -338,7 +334,7 @@ namespace Norviren.net.Win.Installer
 				{
 					// With the default Overwrite=true the file is always rewritten; with false an
 					// existing file is kept.
-					if ((Overwrite | !(File.Exists(DestinationPath))))
+					if (Overwrite || !File.Exists(DestinationPath))
                     {
 						File.WriteAllBytes(DestinationPath, data);
 					}
@@ -375,7 +371,6 @@ namespace Norviren.net.Win.Installer
 				// Resource names are the assembly's default namespace plus folder path joined by
 				// dots, so renaming or moving the embedded files breaks the names passed in.
 				Stream manifestResourceStream = assembly.GetManifestResourceStream(resourceName);
-				assembly.GetManifestResourceNames();
 				if (manifestResourceStream == null)
 				{
 					throw new Exception(string.Format("{0} not found.", resourceName));
@@ -397,8 +392,7 @@ namespace Norviren.net.Win.Installer
 		private static int CheckRhinoInstances()
 		{
 			int i = 0;
-			Process[] processes = Process.GetProcesses();
-			foreach (Process item in processes)
+			foreach (Process item in Process.GetProcesses())
 			{
 				if (item.ProcessName.Contains("Rhino"))
 				{

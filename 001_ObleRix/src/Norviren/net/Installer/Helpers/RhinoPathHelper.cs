@@ -61,7 +61,7 @@ namespace Norviren.net.Installer.Helpers
 
         public static string McNeelRegistryRoot
         {
-            get { return $@"Software\McNeel"; }
+            get { return @"Software\McNeel"; }
         }
 
         /// <summary>
