@@ -74,10 +74,9 @@ namespace Norviren.net.Installer.Helpers
 				List<int> versions = new List<int>();
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
 				{
-					string Value = $"{McNeelRegistryRoot}\\Rhinoceros";
 					// OpenSubKey returns null when the McNeel key is absent; the resulting
 					// exception lands in the catch and yields an empty array.
-					foreach (var item in key.OpenSubKey(Value).GetSubKeyNames())
+					foreach (var item in key.OpenSubKey($"{McNeelRegistryRoot}\\Rhinoceros").GetSubKeyNames())
 					{
 						// Only numeric subkey names above 5 count, and only when the resolved
 						// executable exists on disk, so registry leftovers of uninstalled versions
@@ -127,8 +126,8 @@ namespace Norviren.net.Installer.Helpers
 			try
 			{
 				List<RhinoPluginInfo> plugins = new List<RhinoPluginInfo>();
-				string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Plug-Ins";
-				using (RegistryKey pluginsKey = key.OpenSubKey(Value))
+				string plugInsPath = $"{RhinoRegistryRoot(rhinoVersion)}\\Plug-Ins";
+				using (RegistryKey pluginsKey = key.OpenSubKey(plugInsPath))
 				if (pluginsKey != null)
 				{
 					foreach (string subKeyName in pluginsKey.GetSubKeyNames())
@@ -195,10 +194,10 @@ namespace Norviren.net.Installer.Helpers
 										int aIdx = filename.IndexOf(@"\", pIdx);
 										if(aIdx != -1)
                                         {
-											string NEwPath = filename.Substring(0, aIdx);
-											if (Directory.Exists(NEwPath))
+											string newPath = filename.Substring(0, aIdx);
+											if (Directory.Exists(newPath))
 											{
-												rhinoPlugin.FolderPath = NEwPath;
+												rhinoPlugin.FolderPath = newPath;
 
 											}
 											
@@ -310,40 +309,40 @@ namespace Norviren.net.Installer.Helpers
 			{
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
 				{
-					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
+					string root = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
 					//Get Key path to All Users
-					using (var pluginsKey = key.OpenSubKey(Value))
+					using (var pluginsKey = key.OpenSubKey(root))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
 						{
-							key.DeleteSubKeyTree($"{Value}\\{subKeyName}");
+							key.DeleteSubKeyTree($"{root}\\{subKeyName}");
 						}
 					}
 				}
 
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
 				{
-					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					using (var pluginsKey = key.OpenSubKey(Value))
+					string root = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
+					using (var pluginsKey = key.OpenSubKey(root))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
 						{
-							key.DeleteSubKeyTree($"{Value}\\{subKeyName}");
+							key.DeleteSubKeyTree($"{root}\\{subKeyName}");
 						}
 					}
 				}
 
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
 				{
-					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					using (var pluginsKey = key.OpenSubKey(Value))
+					string root = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
+					using (var pluginsKey = key.OpenSubKey(root))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
 						{
-							key.DeleteSubKeyTree($"{Value}\\{subKeyName}");
+							key.DeleteSubKeyTree($"{root}\\{subKeyName}");
 						}
 					}
 				}
@@ -406,13 +405,13 @@ namespace Norviren.net.Installer.Helpers
 				{
 					// RegPath comes from RegistryKey.ToString, which prefixes the hive name; it is
 					// stripped so the path is relative to the opened base key.
-					string Value = plugin.RegPath?.Replace("HKEY_LOCAL_MACHINE\\", "");
+					string regPath = plugin.RegPath?.Replace("HKEY_LOCAL_MACHINE\\", "");
 					if (plugin.Hive == RegistryHive.CurrentUser)
 					{
-						Value = plugin.RegPath?.Replace("HKEY_CURRENT_USER\\", "");
+						regPath = plugin.RegPath?.Replace("HKEY_CURRENT_USER\\", "");
 					}
 
-					key.DeleteSubKeyTree($"{Value}", false);
+					key.DeleteSubKeyTree(regPath, false);
 					
 					if (File.Exists(plugin.FolderPath) || Directory.Exists(plugin.FolderPath))
 					{
@@ -466,9 +465,9 @@ namespace Norviren.net.Installer.Helpers
 					}
 				}
 			}
-			catch (Exception exception2)
+			catch (Exception exception)
 			{
-				throw new Exception("Clean: -> "+ exception2.Message);
+				throw new Exception("Clean: -> "+ exception.Message);
 			}
 		}
 

@@ -210,40 +210,40 @@ namespace Norviren.net.Win.Installer
 			{
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
 				{					
-					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
+					string root = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
 					//Get Key path to All Users
-					using (var pluginsKey = key.OpenSubKey(Value))
+					using (var pluginsKey = key.OpenSubKey(root))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
 						{
-							key.DeleteSubKeyTree($"{Value}\\{subKeyName}");
+							key.DeleteSubKeyTree($"{root}\\{subKeyName}");
 						}
 					}
 				}
 
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64))
 				{					
-					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					using (var pluginsKey = key.OpenSubKey(Value))
+					string root = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
+					using (var pluginsKey = key.OpenSubKey(root))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
 						{
-							key.DeleteSubKeyTree($"{Value}\\{subKeyName}");
+							key.DeleteSubKeyTree($"{root}\\{subKeyName}");
 						}
 					}
 				}
 
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry32))
 				{
-					string Value = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
-					using (var pluginsKey = key.OpenSubKey(Value))
+					string root = $"{RhinoRegistryRoot(rhinoVersion)}\\Global Options\\Plug-ins";
+					using (var pluginsKey = key.OpenSubKey(root))
 					if (pluginsKey != null)
 					{
 						foreach (string subKeyName in pluginsKey.GetSubKeyNames())
 						{
-							key.DeleteSubKeyTree($"{Value}\\{subKeyName}");
+							key.DeleteSubKeyTree($"{root}\\{subKeyName}");
 						}
 					}
 				}
@@ -261,8 +261,7 @@ namespace Norviren.net.Win.Installer
 				List<int> versions = new List<int>();
 				using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
 				{
-					string Value = $"{McNeelRegistryRoot}\\Rhinoceros";
-					foreach (var item in key.OpenSubKey(Value).GetSubKeyNames())
+					foreach (var item in key.OpenSubKey($"{McNeelRegistryRoot}\\Rhinoceros").GetSubKeyNames())
 					{
 						if (int.TryParse(item, System.Globalization.NumberStyles.Any, new System.Globalization.CultureInfo("en-US"), out int version) && version > 5)
 						{
