@@ -44,8 +44,6 @@ namespace Norviren.net.Win.Installer
 			progressBar1.Visible = true;
 			try
 			{
-				Assembly entryAssembly = Assembly.GetEntryAssembly();
-
 				int instances = CheckRhinoInstances(); 
 				// Retry re-counts processes; Cancel closes the form before anything is removed or
 				// installed.
